@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Linq;
 using System.Reflection;
@@ -9,6 +10,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Threading;
 using Hardcodet.Wpf.TaskbarNotification;
+using Microsoft.VisualBasic.ApplicationServices;
 using Encryption;
 using Mixpanel.NET.Events;
 using RestSharp;
@@ -1002,6 +1004,61 @@ namespace FreedomPlatform
     private void OnPropertyChanged(string propertyName)
     {
       PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
+    }
+  }
+
+  /// <summary>
+  /// Property names match the JSON field names so the deserializer can map them. duration and
+  /// poll_interval_v2 are in seconds, and a missing poll_interval_v2 leaves the current intervals
+  /// as they are.
+  /// </summary>
+  public class SessionStatus {
+    public int duration { get; set; }
+    public List<string> enabled_uris { get; set; }
+    public string status { get; set; }
+    public int? poll_interval_v2 { get; set; }
+  }
+
+  public class DeviceInfo {
+    public string account_type { get; set; }
+    public Dictionary<string, object> device { get; set; }
+    public string email { get; set; }
+    public string status { get; set; }
+    public int trial_sessions_left { get; set; }
+    public int trial_days_left { get; set; }
+    public Dictionary<string, object> features { get; set; }
+  }
+
+  public class SingleInstanceManager : WindowsFormsApplicationBase {
+    private App application;
+    private ReadOnlyCollection<string> commandLine;
+
+    public SingleInstanceManager() {
+      this.IsSingleInstance = true;
+    }
+
+    /// <summary>
+    /// The WPF application runs its own loop here. Returning false stops the base class from
+    /// starting a second one after Run returns.
+    /// </summary>
+    protected override bool OnStartup(Microsoft.VisualBasic.ApplicationServices.StartupEventArgs eventArgs) {
+      commandLine = eventArgs.CommandLine;
+      application = new App();
+      application.Run();
+
+      return false;
+    }
+
+    /// <summary>
+    /// A second launch does not start another copy. Its command line is handed to this
+    /// instance, which activates the existing window.
+    /// </summary>
+    protected override void OnStartupNextInstance(StartupNextInstanceEventArgs eventArgs) {
+      // gets called when the application is opened a second time
+
+      base.OnStartupNextInstance(eventArgs);
+      commandLine = eventArgs.CommandLine;
+      application.Activate();
     }
   }
 }

@@ -129,14 +129,4 @@ namespace FreedomPlatform
                 PropertyChanged(this, new PropertyChangedEventArgs(propertyName));
         }
     }
-
-    /// Object representing our OAuth token. Values defined by the Javascript API helpers.
-    public class OAuthToken
-    {
-        public string access_token { get; set; }
-        public string token_type { get; set; }
-        public string refresh_token { get; set; }
-        public string scope { get; set; }
-    }
-
 }

@@ -182,4 +182,13 @@ namespace FreedomPlatform
         }
 
     }
+
+    /// Object representing our OAuth token. Values defined by the Javascript API helpers.
+    public class OAuthToken
+    {
+        public string access_token { get; set; }
+        public string token_type { get; set; }
+        public string refresh_token { get; set; }
+        public string scope { get; set; }
+    }
 }

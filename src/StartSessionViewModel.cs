@@ -218,7 +218,7 @@ namespace FreedomPlatform
 
             var oauthClient = new RestClient("https://service.example/");
             var request = new RestRequest("api/v1/schedules", Method.POST);
-            request.RequestFormat = DataFormat.Json;
+            request.RequestFormat = RestSharp.DataFormat.Json;
             var session = new Dictionary<string, Object>();
             // The length is kept in minutes but sent in seconds: 25 becomes 1500.
             session["duration"] = sessionTime * 60;
