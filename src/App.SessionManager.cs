@@ -15,6 +15,7 @@ using Encryption;
 using Mixpanel.NET.Events;
 using RestSharp;
 using RestSharp.Deserializers;
+using RollbarDotNet;
 using FreedomPlatform.Utilities;
 
 namespace FreedomPlatform
@@ -97,6 +98,7 @@ namespace FreedomPlatform
     /// The type of account the current user has.
     /// </summary>
     private string accountType;
+    private int trialSessionsLeft;
 
     /// <summary>
     /// The list of sites to block for the running session. Obtained from the server.
@@ -142,6 +144,7 @@ namespace FreedomPlatform
     /// Timer that gets updated information about the currently-logged-in user.
     /// </summary>
     private SmartDispatcherTimer userInfoPollingTimer;
+    private DispatcherTimer userInfoUpdateTimer;
 
     /// <summary>
     /// Object that receives all Mixpanel events.
@@ -213,7 +216,19 @@ namespace FreedomPlatform
       ClearUsername();
       deviceID = 0;
       userID = 0;
-      accountType = "";
+      try {
+        accountType = Properties.Settings.Default.AccountType;
+      } catch (Exception ex) {
+        Rollbar.Report(ex);
+        accountType = "trial";
+      }
+
+      try {
+        trialSessionsLeft = Properties.Settings.Default.TrialSessionsLeft;
+      } catch (Exception ex) {
+        Rollbar.Report(ex);
+        trialSessionsLeft = 0;
+      }
 
       proxyManager = new ProxyManager();
       // Attempt to immediately stop the proxy in case the app was unloaded without causing a proxy disconnect request.
@@ -247,6 +262,15 @@ namespace FreedomPlatform
       userInfoPollingTimer = new SmartDispatcherTimer(DispatcherPriority.Normal);
       userInfoPollingTimer.Tick += UpdateUserInfo;
       userInfoPollingTimer.Interval = userInfoPollingInterval;
+
+      userInfoUpdateTimer = new DispatcherTimer(DispatcherPriority.Normal);
+      userInfoUpdateTimer.Interval = TimeSpan.FromSeconds(2);
+      userInfoUpdateTimer.Tick += (sender, args) =>
+      {
+        // Stopping before the call makes this timer fire once per Start.
+        userInfoUpdateTimer.Stop();
+        UpdateUserInfo();
+      };
 
       // LoginStatus is read through authController, so its change notices are re-raised here under
       // the same name for bindings on this object.
@@ -368,7 +392,26 @@ namespace FreedomPlatform
         if (value != accountType)
         {
           accountType = value;
+          Properties.Settings.Default.AccountType = accountType;
+          Properties.Settings.Default.Save();
           NotifyPropertyChanged();
+        }
+      }
+    }
+
+    public int TrialSessionsLeft
+    {
+      get { return trialSessionsLeft; }
+      set
+      {
+        if (value != trialSessionsLeft)
+        {
+          trialSessionsLeft = value;
+          NotifyPropertyChanged();
+          // The count is saved on every change, so the constructor can restore it on the
+          // next launch.
+          Properties.Settings.Default.TrialSessionsLeft = trialSessionsLeft;
+          Properties.Settings.Default.Save();
         }
       }
     }
@@ -401,6 +444,13 @@ namespace FreedomPlatform
             Properties.Settings.Default.LastActiveSessionTime = lastActiveSessionTime;
             Properties.Settings.Default.Save();
             CheckPollingRate();
+            if (AccountType == "trial")
+            {
+              // For trial accounts a one-shot refresh runs two seconds later, so
+              // TrialSessionsLeft and AccountType come from the server after the
+              // session starts.
+              userInfoUpdateTimer.Start();
+            }
           }
           else
           {
@@ -714,6 +764,7 @@ namespace FreedomPlatform
         Properties.Settings.Default.Save();
 
         CheckPollingRate();
+        ShowTrialSessionsLeftForTrialUsers();
       }
 
       return LoggedIn;
@@ -742,6 +793,15 @@ namespace FreedomPlatform
 
       StartPolling();
       proxyManager.StartProxyProgram(authController.OAuthAccessToken);
+      ShowTrialSessionsLeftForTrialUsers();
+    }
+
+    private void ShowTrialSessionsLeftForTrialUsers()
+    {
+      if (AccountType == "trial")
+      {
+        TrialAlert.ShowLaunchAlert(TrialSessionsLeft);
+      }
     }
 
     /// <summary>
@@ -869,6 +929,7 @@ namespace FreedomPlatform
           DeviceID = (int)(deviceInfo.device.TryGetValue("id", out object idObject) ? (idObject is long ? (long)idObject : 0) : 0);
           UserID = (int)(deviceInfo.device.TryGetValue("user_id", out object userIdObject) ? (userIdObject is long ? (long)userIdObject : 0) : 0);
           AccountType = deviceInfo.account_type;
+          TrialSessionsLeft = deviceInfo.trial_sessions_left;
           // The presence of a "features" key selects the response format. Within it, a feature
           // that is missing or not a bool is treated as disabled.
           if (rawData.ContainsKey("features"))
@@ -959,6 +1020,11 @@ namespace FreedomPlatform
         // gives 4, and 999 ms gives 0, which ends the session through the SessionTimeLeft setter.
         // A past end tick gives a negative value, which the setter clamps to 0.
         SessionTimeLeft = (sessionEndTickCount - GetTickCount64()) / 1000;
+        // The countdown reaching 0 ended the session; a sign-out ends it elsewhere.
+        if (!SessionActive && AccountType == "trial")
+        {
+          TrialAlert.ShowSessionCompleteAlert(TrialSessionsLeft);
+        }
       }
     }
 

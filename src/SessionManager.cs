@@ -74,7 +74,6 @@ namespace FreedomPlatform {
         private int deviceID;
         private int userID;
         private String accountType;
-        private int trialSessionsLeft;
 
         private List<string> blockedSites;
 
@@ -89,7 +88,6 @@ namespace FreedomPlatform {
         private DispatcherTimer proxyProgramCheckTimer;
         private SmartDispatcherTimer sessionStatusPollingTimer;
         private SmartDispatcherTimer userInfoPollingTimer;
-        private DispatcherTimer userInfoUpdateTimer;
 
         private MixpanelTracker mixpanelTracker;
         private Dictionary<string, object> mixpanelDefaultProperties;
@@ -181,8 +179,6 @@ namespace FreedomPlatform {
                 if (value != accountType)
                 {
                     accountType = value;
-                    Properties.Settings.Default.AccountType = accountType;
-                    Properties.Settings.Default.Save();
                     NotifyPropertyChanged();
                 }
             }
@@ -208,13 +204,6 @@ namespace FreedomPlatform {
                         Properties.Settings.Default.LastActiveSessionTime = lastActiveSessionTime;
                         Properties.Settings.Default.Save();
                         CheckPollingRate(null, null);
-                        if (AccountType == "trial")
-                        {
-                            // For trial accounts a one-shot refresh runs two seconds later, so
-                            // TrialSessionsLeft and AccountType come from the server after the
-                            // session starts.
-                            userInfoUpdateTimer.Start();
-                        }
                     }
                     else
                     {
@@ -327,20 +316,6 @@ namespace FreedomPlatform {
             ClearUsername();
             userID = 0;
 
-            try {
-                accountType = Properties.Settings.Default.AccountType;
-            } catch (Exception ex) {
-                Rollbar.Report(ex);
-                accountType = "trial";
-            }
-
-            try {
-                trialSessionsLeft = Properties.Settings.Default.TrialSessionsLeft;
-            } catch (Exception ex) {
-                Rollbar.Report(ex);
-                trialSessionsLeft = 0;
-            }
-
             proxyManager = new ProxyManager();
             // Any proxy program still running is stopped before a login starts a new one.
             proxyManager.StopProxyProgram();
@@ -376,15 +351,6 @@ namespace FreedomPlatform {
             userInfoPollingTimer = new SmartDispatcherTimer(DispatcherPriority.Normal);
             userInfoPollingTimer.Tick += UpdateUserInfo;
             userInfoPollingTimer.Interval = userInfoPollingInterval;
-
-            userInfoUpdateTimer = new DispatcherTimer(DispatcherPriority.Normal);
-            userInfoUpdateTimer.Interval = TimeSpan.FromSeconds(2);
-            userInfoUpdateTimer.Tick += (sender, args) =>
-            {
-                // Stopping before the call makes this timer fire once per Start.
-                userInfoUpdateTimer.Stop();
-                UpdateUserInfo();
-            };
 
             // Forwards authController's LoginStatus changes so bindings to this object's
             // LoginStatus update.
@@ -532,7 +498,6 @@ namespace FreedomPlatform {
                 Properties.Settings.Default.LastAuthenticatedTime = lastAuthenticatedTime;
                 Properties.Settings.Default.Save();
                 CheckPollingRate(null, null);
-                ShowTrialSessionsLeftForTrialUsers();
             }
 
             return LoggedIn;
@@ -553,15 +518,6 @@ namespace FreedomPlatform {
             StartPolling();
             messengerController.Connect(0);
             proxyManager.StartProxyProgram(authController.OAuthAccessToken);
-            ShowTrialSessionsLeftForTrialUsers();
-        }
-
-        private void ShowTrialSessionsLeftForTrialUsers()
-        {
-            if (AccountType == "trial")
-            {
-                TrialAlert.ShowLaunchAlert(TrialSessionsLeft);
-            }
         }
 
         private bool ValidateEmail(String email)
@@ -678,7 +634,6 @@ namespace FreedomPlatform {
                         DeviceID = (int)(info.device.TryGetValue("id", out t)? ((t is long)?(long)t:0) : 0);
                         UserID = (int)(info.device.TryGetValue("user_id", out t) ? ((t is long) ? (long)t : 0) : 0);
                         AccountType = info.account_type;
-                        TrialSessionsLeft = info.trial_sessions_left;
                         proxyManager.SendProxyProgramBlocklist();
                     }
                     catch (Exception ex) {
@@ -799,23 +754,6 @@ namespace FreedomPlatform {
         private void CheckProxyPrograms(object sender, EventArgs e)
         {
             proxyManager.CheckProxyStatus(authController.OAuthAccessToken);
-        }
-
-        public int TrialSessionsLeft
-        {
-            get { return trialSessionsLeft; }
-            set
-            {
-                if (value != trialSessionsLeft)
-                {
-                    trialSessionsLeft = value;
-                    NotifyPropertyChanged();
-                    // The count is saved on every change, so the constructor can restore it on the
-                    // next launch.
-                    Properties.Settings.Default.TrialSessionsLeft = trialSessionsLeft;
-                    Properties.Settings.Default.Save();
-                }
-            }
         }
 
         private void NotifyPropertyChanged([CallerMemberName] String propertyName = "")

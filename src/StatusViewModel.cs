@@ -479,7 +479,10 @@ namespace FreedomPlatform
             {
                 return new DelegateCommand(s =>
                 {
-                    Application.Current.Shutdown();
+                    SignOutAlert.ShowQuitAlert(() =>
+                    {
+                        Application.Current.Shutdown();
+                    });
                 });
             }
         }
@@ -526,11 +529,11 @@ namespace FreedomPlatform
 
         private void ShowLoginWindow(object state)
         {
-            // One menu item toggles sign-in: it signs out when signed in, otherwise it opens the
+            // One menu item toggles sign-in: it signs out, once confirmed, when signed in, otherwise it opens the
             // login window.
             if (sessionManager.LoggedIn)
             {
-                sessionManager.SignOut();
+                SignOutAlert.ShowSignOutAlert(sessionManager.SignOut);
             }
             else
             {

@@ -59,6 +59,20 @@ namespace FreedomPlatform.Properties
         }
 
         [UserScopedSetting, DefaultSettingValue("")]
+        public string AccountType
+        {
+            get { return (string)this["AccountType"]; }
+            set { this["AccountType"] = value; }
+        }
+
+        [UserScopedSetting, DefaultSettingValue("0")]
+        public int TrialSessionsLeft
+        {
+            get { return (int)this["TrialSessionsLeft"]; }
+            set { this["TrialSessionsLeft"] = value; }
+        }
+
+        [UserScopedSetting, DefaultSettingValue("")]
         public string SystemUUID
         {
             get { return (string)this["SystemUUID"]; }

@@ -14,7 +14,7 @@ namespace RollbarDotNet
 
     public static class Rollbar
     {
-        public static void Report(Exception exception, ErrorLevel level, IDictionary<string, object> custom = null)
+        public static void Report(Exception exception, ErrorLevel level = ErrorLevel.Error, IDictionary<string, object> custom = null)
         {
             Report(exception.ToString(), level, custom);
         }
