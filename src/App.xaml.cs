@@ -35,7 +35,7 @@ namespace FreedomPlatform
             notifyIcon.DataContext = new StatusViewModel();
 
             var settings = FreedomPlatform.Properties.Settings.Default;
-            string oauthToken = string.IsNullOrEmpty(settings.OAuthToken) ? null : AESThenHMAC.SimpleDecryptWithPassword(settings.OAuthToken, SessionManager.OAuthTokenPassword);
+            string oauthToken = AESThenHMAC.SimpleDecryptWithPassword(settings.OAuthToken, SessionManager.OAuthTokenPassword);
             if (oauthToken != null)
             {
                 SessionManager.Instance.LoginWithOAuthToken(oauthToken, settings.Username);
