@@ -529,8 +529,8 @@ namespace FreedomPlatform
 
         private void ShowLoginWindow(object state)
         {
-            // One menu item toggles sign-in: it signs out, once confirmed, when signed in, otherwise it opens the
-            // login window.
+            // One menu item toggles sign-in: it signs out, once confirmed, when signed in, otherwise it
+            // opens the login window.
             if (sessionManager.LoggedIn)
             {
                 SignOutAlert.ShowSignOutAlert(sessionManager.SignOut);

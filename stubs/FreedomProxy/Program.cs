@@ -123,7 +123,7 @@ namespace FreedomProxy
                 {
                     // Forwarded with its path, one request a connection
                     var forwarded = new StringBuilder(requestLine[0] + " " + target.PathAndQuery + " " + requestLine[2] + "\r\n");
-                    foreach (string line in lines.Skip(1).Where(line => line != ""))
+                    foreach (string line in lines.Skip(1))
                     {
                         if (!line.StartsWith("Connection:", StringComparison.OrdinalIgnoreCase) && !line.StartsWith("Proxy-Connection:", StringComparison.OrdinalIgnoreCase))
                         {
