@@ -435,19 +435,21 @@ namespace FreedomPlatform
             {
                 resultSet.Add(item.id);
             }
-            // A new set goes through the setter, which updates check marks and notifies but does
-            // not write settings.
+            // A new set goes through the setter, which updates check marks and notifies; the save
+            // writes settings.
             this.SelectedItems = resultSet;
+            this.SaveBlocklistsSelectedSetting();
         });
 
         public ICommand UnselectAllCommand => new DelegateCommand((s) => {
             this.SelectedItems = new HashSet<int>();
+            this.SaveBlocklistsSelectedSetting();
         });
 
         public ICommand ManageBlocklistsCommand => new DelegateCommand((s) => {
                 Dictionary<string, object> properties = new Dictionary<string, object>();
                 properties["Source"] = "Blocklists";
-                sessionManager.SendMixpanelEvent("Manage Freedom Clicked in App", null);
+                sessionManager.SendMixpanelEvent("Manage Freedom Clicked in App", properties);
                 Process.Start("https://service.example/manage");
         });
         

@@ -442,19 +442,20 @@ namespace FreedomPlatform
             {
                 resultSet.Add(item.id);
             }
-            // Through the setter: check marks and notification update, but settings are not
-            // written.
+            // Through the setter: check marks and notification update; the save writes settings.
             this.SelectedItems = resultSet;
+            this.SaveDevicesSelectedSetting();
         });
 
         public ICommand UnselectAllCommand => new DelegateCommand((s) => {
             this.SelectedItems = new HashSet<int>();
+            this.SaveDevicesSelectedSetting();
         });
 
         public ICommand ManageDevicesCommand => new DelegateCommand((s) => {
             Dictionary<string, object> properties = new Dictionary<string, object>();
             properties["Source"] = "Devices";
-            sessionManager.SendMixpanelEvent("Manage Freedom Clicked in App", null);
+            sessionManager.SendMixpanelEvent("Manage Freedom Clicked in App", properties);
             Process.Start("https://service.example/manage");
         });
         
