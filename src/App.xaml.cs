@@ -55,13 +55,14 @@ namespace FreedomPlatform
 
         public void OpenLoginWindow()
         {
-            if (!Windows.OfType<LoginWindow>().Any())
+            LoginWindow loginWindow = Windows.OfType<LoginWindow>().FirstOrDefault();
+            if (loginWindow == null)
             {
                 new LoginWindow().Show();
             }
             else
             {
-                Windows.OfType<LoginWindow>().First().Activate();
+                loginWindow.Activate();
             }
         }
 
