@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 using System.Globalization;
@@ -15,7 +16,7 @@ namespace Costura
         /// Names that failed to resolve once are remembered, so later requests for them return null
         /// without searching again.
         /// </summary>
-        private static readonly Dictionary<string, bool> nullCache = new Dictionary<string, bool>();
+        private static readonly ConcurrentDictionary<string, bool> nullCache = new ConcurrentDictionary<string, bool>();
         private static readonly Dictionary<string, string> assemblyNames = new Dictionary<string, string>();
         private static readonly Dictionary<string, string> symbolNames = new Dictionary<string, string>();
 
@@ -161,7 +162,7 @@ namespace Costura
             {
                 // A name is cached as missing before any fallback load, so even a successful
                 // fallback is not retried through this path.
-                nullCache.Add(assemblyName, true);
+                nullCache.TryAdd(assemblyName, true);
 
                 // A retargetable reference that is not embedded is handed to the normal loader.
                 if (requestedAssemblyName.Flags == AssemblyNameFlags.Retargetable)
