@@ -775,12 +775,13 @@ namespace FreedomPlatform
     /// </summary>
     public void LoginWithOAuthToken(string oauthToken, string email)
     {
+      // The token must be in place before the calls below, because UpdateMixpanelIDFromServer,
+      // UpdateUserInfo, PollServer (through StartPolling) and the proxy all read it for their
+      // requests.
+      this.authController.OAuthAccessToken = oauthToken;
+
       UpdateMixpanelIDFromServer();
       SendMixpanelEvent("App Logged In");
-
-      // The token must be in place before the calls below, because UpdateUserInfo, PollServer
-      // (through StartPolling) and the proxy all read it for their requests.
-      this.authController.OAuthAccessToken = oauthToken;
 
       // Update the UI with user data
       UpdateUserInfo();
@@ -999,7 +1000,7 @@ namespace FreedomPlatform
           // the system time does not shift the end. The fractional part of the duration is
           // dropped: a duration of 90.7 gives an end 90000 ms after now. SessionTimeLeft is
           // assigned first because its setter may activate the session and start tickTimer.
-          sessionEndTickCount = GetTickCount64() + ((int)SessionTimeLeft) * 1000;
+          sessionEndTickCount = GetTickCount64() + ((long)SessionTimeLeft) * 1000;
           BlockedSites = sessionStatus.enabled_uris;
           break;
         case System.Net.HttpStatusCode.Unauthorized:

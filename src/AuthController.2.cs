@@ -97,7 +97,7 @@ namespace FreedomPlatform
             var moc = mc.GetInstances();
             foreach (ManagementObject mo in moc)
             {
-                cpuID = mo.Properties["processorID"].Value.ToString();
+                cpuID = mo.Properties["processorID"].Value?.ToString() ?? string.Empty;
                 break;
             }
 

@@ -110,7 +110,7 @@ namespace FreedomPlatform
             // Only the first processor instance is read.
             foreach (ManagementObject mo in moc)
             {
-                cpuID = mo.Properties["processorID"].Value.ToString();
+                cpuID = mo.Properties["processorID"].Value?.ToString() ?? String.Empty;
                 break;
             }
             // IDs of four characters or fewer are not used; the saved random ID is returned

@@ -31,7 +31,9 @@ namespace FreedomPlatform
             string caption = "Upgrade to use this feature";
             string message = $"To {featureDescription} and get access to other features, please upgrade your account. Would you like to upgrade now?";
 
-            if (System.Windows.MessageBox.Show(messageWindow, message, caption, System.Windows.MessageBoxButton.YesNo) == MessageBoxResult.Yes)
+            var result = System.Windows.MessageBox.Show(messageWindow, message, caption, System.Windows.MessageBoxButton.YesNo);
+            messageWindow.Close();
+            if (result == MessageBoxResult.Yes)
             {
                 // For example, "Foo" becomes "Foo Feature". The same string is the analytics
                 // Source and the utm_content value.

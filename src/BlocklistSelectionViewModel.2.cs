@@ -366,7 +366,7 @@ namespace FreedomPlatform {
                 return new DelegateCommand((_) => {
                     var props = new Dictionary<string, dynamic> { { "Source", "Blocklists" } };
 
-                    sessionManager.SendMixpanelEvent("Manage Freedom Clicked in App", null);
+                    sessionManager.SendMixpanelEvent("Manage Freedom Clicked in App", props);
 
 
                     System.Diagnostics.Process.Start("https://blocker.example/manage");

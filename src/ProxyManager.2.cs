@@ -147,6 +147,10 @@ namespace FreedomPlatform
                 {
                     continue;
                 }
+                catch (System.ComponentModel.Win32Exception)
+                {
+                    continue;
+                }
             }
         }
 

@@ -229,7 +229,7 @@ namespace FreedomPlatform
             }
 
             // If we still didn't connect after max retries, we're screwed
-            string.Format("Failed to send {0} command to proxy", method);
+            Rollbar.Report(string.Format("Failed to send {0} command to proxy", method), ErrorLevel.Error);
         }
 
         public void SendProxyProgramBlocklist()

@@ -509,9 +509,9 @@ namespace FreedomPlatform {
         /// </summary>
         public void LoginWithOAuthToken(string oauthToken, string email)
         {
+            authController.OAuthAccessToken = oauthToken;
             UpdateMixpanelIDFromServer();
             SendMixpanelEvent("App Logged In");
-            authController.OAuthAccessToken = oauthToken;
             UpdateUserInfo();
             Username = email;
             LoggedIn = true;
@@ -671,7 +671,7 @@ namespace FreedomPlatform {
                     SessionTimeLeft = status.duration;
                     // Duration arrives in seconds and the tick count is in milliseconds, so a
                     // duration of 90 puts the end 90000 ms past the current tick count.
-                    sessionEndTickCount = GetTickCount64() + ((int)SessionTimeLeft * 1000); //Track exact time session should end to prevent drift when app is in the background
+                    sessionEndTickCount = GetTickCount64() + ((long)SessionTimeLeft * 1000); //Track exact time session should end to prevent drift when app is in the background
                     BlockedSites = status.enabled_uris;
                     if (status.poll_interval_v2 != null) 
                     {

@@ -102,12 +102,12 @@ namespace FreedomPlatform
 
         /// <summary>
         /// The stored order runs from oldest to newest, and the last entry is shown as "Last Used".
-        /// The defaults apply only when nothing has been saved.
+        /// The defaults apply when nothing has been saved or the setting cannot be read.
         /// </summary>
         private List<int> RecentSessionTimes()
         {
             var recentSessionDurations = new List<int>();
-            var recentSessionDurationSetting = new ArrayList();
+            ArrayList recentSessionDurationSetting = null;
 
             try
             {
@@ -362,6 +362,7 @@ namespace FreedomPlatform
 
             var message = String.Format("To start a session, you must have a least one {0} selected", itemType);
             MessageBox.Show(window, message, title, MessageBoxButton.OK);
+            window.Close();
         }
 
         private void NotifyPropertyChanged([CallerMemberName] String propertyName = "")

@@ -42,6 +42,7 @@ namespace FreedomPlatform
             RegistryKey rk = Registry.CurrentUser.OpenSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run", true);
             // Only the presence of the Run value is checked here, not the path it holds.
             bool freedomRunsOnStartup = (rk.GetValue("Freedom") == null) ? false : true;
+            rk.Close();
             // The saved setting takes precedence. If it disagrees with the registry, the registry
             // is rewritten to match, so a Run value added or removed outside the app is reverted
             // at the next launch.
@@ -134,6 +135,7 @@ namespace FreedomPlatform
                             strongModeEnabled = false;
                             Properties.Settings.Default.StrongModeEnabled = strongModeEnabled;
                             Properties.Settings.Default.Save();
+                            StrongModeItemsEnabled = true;
                             OnPropertyChanged("StrongModeEnabled");
                         }
                         break;
@@ -509,11 +511,12 @@ namespace FreedomPlatform
 
         private void CheckForUpdates(object state)
         {
-            // The relative path is resolved against the process's current directory. If no updater
-            // is found there, the command does nothing.
-            if (System.IO.File.Exists("updater.exe"))
+            // The updater is looked for beside the app, whatever the current directory. If it is
+            // not found there, the command does nothing.
+            string updaterPath = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "updater.exe");
+            if (System.IO.File.Exists(updaterPath))
             {
-                var proc = Process.Start("updater.exe", "/checknow");
+                var proc = Process.Start(updaterPath, "/checknow");
                 // Close releases only the Process handle; the started updater keeps running.
                 proc.Close();
             }
