@@ -513,7 +513,7 @@ namespace FreedomPlatform
         {
             // The updater is looked for beside the app, whatever the current directory. If it is
             // not found there, the command does nothing.
-            string updaterPath = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "updater.exe");
+            string updaterPath = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, Common.updaterPath);
             if (System.IO.File.Exists(updaterPath))
             {
                 var proc = Process.Start(updaterPath, "/checknow");
