@@ -235,12 +235,11 @@ namespace FreedomPlatform
         public void SendProxyProgramBlocklist()
         {
             // Empty entries become "*", so ["", "a.com"] is sent as ["*", "a.com"]. The query is
-            // lazy and runs again when the task serializes it, so it reflects the list as it is at
-            // that moment.
+            // lazy and runs when the task serializes it, so it reflects the list as it is at that
+            // moment.
             IEnumerable<string> newBlocklist = BlockedSites.Select(
                                                    delegate (string site) { return site == "" ? "*" : site; }
                                                );
-            string newBlockListString = String.Join(",", newBlocklist);
             // The params value is a one-element array holding the list, giving
             // {"method":"FreedomProxy.BlockSites","params":[["*","a.com"]],"id":1}.
             Task.Run(() => SendRpcCommand("FreedomProxy.BlockSites", new[] { newBlocklist }));

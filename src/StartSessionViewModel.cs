@@ -10,7 +10,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using RestSharp;
-using RestSharp.Deserializers;
 
 namespace FreedomPlatform
 {
@@ -234,11 +233,8 @@ namespace FreedomPlatform
 
             IRestResponse response = await Task.Run(() => oauthClient.Execute(request));
 
-            var deserial = new JsonDeserializer();
-
             // Handle result
-            HttpStatusCode statusCode = response.StatusCode;
-            switch (statusCode)
+            switch (response.StatusCode)
             {
                 // Only an OK response logs the event and polls the server for the new session
                 // state. Other statuses are dropped silently.

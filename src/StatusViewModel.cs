@@ -553,7 +553,6 @@ namespace FreedomPlatform
             string eventName = menuItemName + " Clicked";
             var evt = new Dictionary<string, Object>();
             evt["Source"] = "Menu Bar";
-            var sessionManager = SessionManager.Instance;
             sessionManager.SendMixpanelEvent(eventName, evt);
             var version = System.Diagnostics.FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location).FileVersion;
             string utmTags = String.Format("?utm_source=desktop&utm_medium=win&utm_content={0}&utm_campaign={1}", Uri.EscapeUriString(eventName), version);
