@@ -226,7 +226,7 @@ namespace FreedomPlatform
         /// </summary>
         public void UpdateSelectionMenu()
         {
-            ((App)(Application.Current)).Dispatcher.Invoke(new Action(() =>
+            Application.Current.Dispatcher.Invoke(new Action(() =>
             {
                 selectionMenuItem.Items.Clear();
                 //Add a menu item for each available device
@@ -298,7 +298,7 @@ namespace FreedomPlatform
 
         private void UpdateSelectedItems()
         {
-            ((App)(Application.Current)).Dispatcher.Invoke(new Action(() =>
+            Application.Current.Dispatcher.Invoke(new Action(() =>
             {
                 foreach (Object item in selectionMenuItem.Items)
                 {

@@ -264,7 +264,7 @@ namespace FreedomPlatform
 
         private void ShowLaunchErrorAlert(string path, string exceptionMessage)
         {
-            ((App)Application.Current).Dispatcher.Invoke((Action)(() =>
+            Application.Current.Dispatcher.Invoke(() =>
             {//Here to maintain taskbar icon visible when main window closed.
                 Window handle = new Window()
                 {
@@ -282,7 +282,7 @@ namespace FreedomPlatform
                 string message = String.Format("There was a problem launching {0}: {1}. Please contact support@vendor.example.", path, exceptionMessage);
                 MessageBox.Show(handle, message, title, MessageBoxButton.OK);
             }
-            ));
+            );
             Dictionary<string, object> properties = new Dictionary<string, object>();
             properties["Message"] = exceptionMessage;
             properties["File"] = path;
