@@ -370,7 +370,7 @@ namespace FreedomPlatform
         /// </summary>
         public async void UpdateBlocklistInfo(object sender = null, EventArgs e = null)
         {
-            RestClient oauthClient = new RestClient("https://service.example/");
+            RestClient oauthClient = new RestClient(Common.FreedomURI);
             RestRequest request = new RestRequest(FreedomBlocklistInfoPath, Method.GET);
             // Milliseconds: 5 * 1000 = 5 seconds.
             request.Timeout = 5 * 1000;

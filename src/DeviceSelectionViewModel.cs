@@ -371,7 +371,7 @@ namespace FreedomPlatform
         /// </summary>
         public async void UpdateDeviceInfo(object sender = null, EventArgs e = null)
         {
-            RestClient oauthClient = new RestClient("https://service.example/");
+            RestClient oauthClient = new RestClient(Common.FreedomURI);
             RestRequest request = new RestRequest(FreedomDeviceInfoPath, Method.GET);
             // Milliseconds: 5 seconds.
             request.Timeout = 5 * 1000;

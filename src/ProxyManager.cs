@@ -134,7 +134,7 @@ namespace FreedomPlatform
             startInfo.CreateNoWindow = true;
             startInfo.WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory;
 
-            startInfo.Arguments = "-mixpanel-token=YOUR_MIXPANEL_TOKEN";
+            startInfo.Arguments = "-mixpanel-token=" + Common.MixpanelToken;
 
             startInfo.Arguments += UserInfoArguments();
 

@@ -215,7 +215,7 @@ namespace FreedomPlatform
         {
             // Use RestAPI to send start sesson message
 
-            var oauthClient = new RestClient("https://service.example/");
+            var oauthClient = new RestClient(Common.FreedomURI);
             var request = new RestRequest("api/v1/schedules", Method.POST);
             request.RequestFormat = RestSharp.DataFormat.Json;
             var session = new Dictionary<string, Object>();
