@@ -381,7 +381,7 @@ namespace FreedomPlatform
             {
                 return oauthClient.Execute(request);
             });
-            var d = new JsonDeserializer();
+            var deserializer = new JsonDeserializer();
             switch (response.StatusCode)
             {
 
@@ -390,7 +390,7 @@ namespace FreedomPlatform
                     {
                         // The setter saves the list and rebuilds the menu with the old selection;
                         // the check marks are corrected below.
-                        this.AvailableItems = d.Deserialize<BlocklistList>(response).filter_lists;
+                        this.AvailableItems = deserializer.Deserialize<BlocklistList>(response).filter_lists;
                         // A null BlocklistsSelected means nothing was ever saved. Once any
                         // selection is saved, even an empty one, later fetches only narrow it, so
                         // newly added blocklists are not auto-selected.

@@ -382,7 +382,7 @@ namespace FreedomPlatform
             {
                 return oauthClient.Execute(request);
             });
-            var d = new JsonDeserializer();
+            var deserializer = new JsonDeserializer();
             switch (response.StatusCode)
             {
 
@@ -391,7 +391,7 @@ namespace FreedomPlatform
                     {
                         // Saves the list and rebuilds the menu before the selection is reconciled
                         // below.
-                        this.AvailableItems = d.Deserialize<DeviceList>(response).devices;
+                        this.AvailableItems = deserializer.Deserialize<DeviceList>(response).devices;
                         // A null DevicesSelected means no selection was ever saved. After any
                         // save, even an empty one, later fetches only narrow the selection.
                         HashSet<int> availableIds = new HashSet<int>();

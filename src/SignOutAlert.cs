@@ -11,14 +11,14 @@ namespace FreedomPlatform
         {
             var actionName = "Sign Out";
             var messageBody = "Are you sure you want to sign out of Freedom?";
-            ShowUpgradeAlert(actionName, messageBody, action);
+            ShowConfirmationAlert(actionName, messageBody, action);
         }
 
         public static void ShowQuitAlert(Action action)
         {
             var actionName = "Quit";
             var messageBody = "Are you sure you want to exit Freedom?";
-            ShowUpgradeAlert(actionName, messageBody, action);
+            ShowConfirmationAlert(actionName, messageBody, action);
         }
 
 
@@ -26,7 +26,7 @@ namespace FreedomPlatform
         /// Yes/No confirmation whose Yes button reads actionName and whose No button reads
         /// "Cancel". The action runs only when Yes is chosen.
         /// </summary>
-        public static void ShowUpgradeAlert(String actionName, string message, Action action)
+        public static void ShowConfirmationAlert(String actionName, string message, Action action)
         {
             var caption = "Freedom";
 
