@@ -41,7 +41,7 @@ namespace FreedomPlatform
             // Confirm that the current Registry key for run on startup is consistent with the property
             RegistryKey rk = Registry.CurrentUser.OpenSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run", true);
             // Only the presence of the Run value is checked here, not the path it holds.
-            bool freedomRunsOnStartup = (rk.GetValue("Freedom") == null) ? false : true;
+            bool freedomRunsOnStartup = rk.GetValue("Freedom") != null;
             rk.Close();
             // The saved setting takes precedence. If it disagrees with the registry, the registry
             // is rewritten to match, so a Run value added or removed outside the app is reverted
@@ -359,7 +359,7 @@ namespace FreedomPlatform
 
                 // Items are disabled only when Strong Mode is on and a session is running, so
                 // turning Strong Mode on mid-session locks them at once.
-                StrongModeItemsEnabled = (strongModeEnabled && sessionManager.SessionActive) ? false : true;
+                StrongModeItemsEnabled = !(strongModeEnabled && sessionManager.SessionActive);
                 NotifyPropertyChanged("StrongModeEnabled");
             }
         }
